@@ -22,7 +22,7 @@ internal static class Launcher {
       try {
         // A server that already answers is reused, even by a second copy that does not own the
         // mutex.
-        if (IsReady(url)) { OpenBrowser(url); return; }
+        if (IsReady(url)) { try { OpenBrowser(url); } catch (Win32Exception) { MessageBox.Show("Open " + url + " in your browser.", "Oribit"); } return; }
         if (!owner) { MessageBox.Show("Oribit is already starting.", "Oribit"); return; }
         string directory = AppDomain.CurrentDomain.BaseDirectory;
         if (!File.Exists(Path.Combine(directory, "server.mjs"))) throw new IOException("Extract the whole Oribit ZIP before opening Oribit.exe.");
